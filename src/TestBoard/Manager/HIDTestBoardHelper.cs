@@ -116,7 +116,7 @@ namespace MelneVan.ThinClient.TestBoard.Manager
         {
             // Find a HID device matching the specified VID/PID
             // Open and Identify the HID device
-            AsyncHelper.Select(
+            AsyncHelper.Select<HidDevice, HIDBoard>(
                 HidDevices.Enumerate(usbVendorID, usbProductID),
                 (d, deviceCallback) =>
                 {
