@@ -92,12 +92,12 @@ namespace MelneVan.ThinClient.TestBoard.Manager
                             var devicePath = d.DevicePath;
                             HIDIdentify(devicePath, (board) =>
                             {
-                                // A freshly identified board is reported without its version or
-                                // device path.
+                                // A freshly identified board is reported without its device path.
                                 deviceCallback(board != null ? new TestBoardInfo
                                 {
                                     BoardType = board.BoardType,
-                                    SerialNumber = board.SerialNumber
+                                    SerialNumber = board.SerialNumber,
+                                    Version = board.Version
                                 } : null);
                             });
 
