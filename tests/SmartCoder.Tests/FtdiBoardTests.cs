@@ -16,10 +16,8 @@ namespace MelneVan.ThinClient.Tests
         {
             using (var page = new PageRecorder(Ixveren, XsqI, OtherXsqI))
             {
-                Assert.Equal("async", page.Manager.GetAvailableDevices());
-
                 Assert.Equal(new object[] { "FTIX0001;Ixveren OMETB;2.1|00345;XSQ-I;3.1.2|00777;XSQ-I;1.0.4", null },
-                    page.Next("GetAvailableDevicesComplete"));
+                    page.Enumerate());
             }
         }
 
@@ -28,8 +26,7 @@ namespace MelneVan.ThinClient.Tests
         {
             using (var page = new PageRecorder(Ixveren, XsqI))
             {
-                page.Manager.GetAvailableDevices();
-                page.Next("GetAvailableDevicesComplete");
+                page.Enumerate();
 
                 Assert.Equal("async", page.Manager.SelectBoard("00345"));
 
@@ -43,6 +40,7 @@ namespace MelneVan.ThinClient.Tests
         {
             using (var page = new PageRecorder(Ixveren))
             {
+                page.Enumerate();
                 var board = (IxverenTestBoard)page.Select("FTIX0001");
                 board.Connect();
                 Assert.True(board.Connected);
@@ -61,6 +59,7 @@ namespace MelneVan.ThinClient.Tests
         {
             using (var page = new PageRecorder(XsqI))
             {
+                page.Enumerate();
                 var board = (XSQ_I)page.Select("00345");
                 board.Connect();
                 Assert.True(board.Connected);
@@ -89,6 +88,7 @@ namespace MelneVan.ThinClient.Tests
         {
             using (var page = new PageRecorder(Ixveren))
             {
+                page.Enumerate();
                 var board = page.Select("FTIX0001");
                 var watch = Stopwatch.StartNew();
 
@@ -106,7 +106,7 @@ namespace MelneVan.ThinClient.Tests
                 page.Manager.SelectBoard("FTIX0001");
                 Assert.NotNull(page.Next("SelectBoardComplete")[2]);
 
-                page.Select("FTIX0001");
+                page.Enumerate();
                 page.Manager.SelectBoard("00999");
                 var failed = page.Next("SelectBoardComplete");
                 Assert.Equal(new object[] { "00999", null }, new[] { failed[0], failed[1] });
@@ -119,6 +119,7 @@ namespace MelneVan.ThinClient.Tests
         {
             using (var page = new PageRecorder(XsqI))
             {
+                page.Enumerate();
                 var board = (XSQ_I)page.Select("00345");
                 board.Connect();
 
@@ -137,6 +138,7 @@ namespace MelneVan.ThinClient.Tests
         {
             using (var page = new PageRecorder(XsqI, OtherXsqI))
             {
+                page.Enumerate();
                 var board = (XSQ_I)page.Select("00777");
                 PageRecorder.Devices(OtherXsqI, XsqI);
 

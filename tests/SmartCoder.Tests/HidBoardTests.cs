@@ -32,9 +32,7 @@ namespace MelneVan.ThinClient.Tests
             using (var page = new PageRecorder(Hid))
             {
                 page.Manager.HIDTestBoardHelper.HIDSetDeviceFilters("1240;63");
-                page.Manager.GetAvailableDevices();
-                page.Identify();
-                page.Next("GetAvailableDevicesComplete");
+                page.Enumerate();
                 page.Manager.SelectBoard("HB000017");
                 Assert.Equal(new object[] { "HB000017", "HID Board", null }, page.Next("SelectBoardComplete"));
                 var board = (HIDBoard)page.Manager.Board;
@@ -58,13 +56,9 @@ namespace MelneVan.ThinClient.Tests
             using (var page = new PageRecorder(Ixveren, Hid))
             {
                 page.Manager.HIDTestBoardHelper.HIDSetDeviceFilters("1240;63");
-                page.Manager.GetAvailableDevices();
-                page.Identify();
-                page.Next("GetAvailableDevicesComplete");
-                page.Manager.SelectBoard("HB000017");
-                page.Next("SelectBoardComplete");
-                page.Manager.SelectBoard("FTIX0001");
-                page.Next("SelectBoardComplete");
+                page.Enumerate();
+                page.Select("HB000017");
+                page.Select("FTIX0001");
                 PageRecorder.Devices(Ixveren, Hid.Replace("hidraw0", "hidraw3"));
 
                 page.Manager.SelectBoard("HB000017");
@@ -73,8 +67,7 @@ namespace MelneVan.ThinClient.Tests
                 Assert.Equal(new object[] { "HB000017", "HID Board", null }, page.Next("SelectBoardComplete"));
                 Assert.Equal("/dev/hidraw3", ((HIDBoard)page.Manager.Board).DevicePath);
 
-                page.Manager.SelectBoard("FTIX0001");
-                page.Next("SelectBoardComplete");
+                page.Select("FTIX0001");
                 PageRecorder.Devices(Ixveren);
                 page.Manager.SelectBoard("HB000017");
                 Assert.Contains("BoardNotFoundException", (string)page.Next("SelectBoardComplete")[2]);
@@ -121,12 +114,8 @@ namespace MelneVan.ThinClient.Tests
             using (var page = new PageRecorder(Hid))
             {
                 page.Manager.HIDTestBoardHelper.HIDSetDeviceFilters("1240;63");
-                page.Manager.GetAvailableDevices();
-                page.Identify();
-                page.Next("GetAvailableDevicesComplete");
-                page.Manager.SelectBoard("HB000017");
-                page.Next("SelectBoardComplete");
-                var board = (HIDBoard)page.Manager.Board;
+                page.Enumerate();
+                var board = (HIDBoard)page.Select("HB000017");
                 board.Connect();
 
                 Assert.Throws<ArgumentException>(() => board.HIDWrite("A1B", 100));

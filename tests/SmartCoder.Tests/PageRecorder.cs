@@ -37,7 +37,7 @@ namespace MelneVan.ThinClient.Tests
                 Application.Run(main);
             });
             ui.Start();
-            shown.Wait();
+            Assert.True(shown.Wait(10000), "The window did not open");
             Browser browser = main.Controls.OfType<Browser>().Single();
             browser.ScriptDelegate = (method, args) =>
             {
@@ -63,10 +63,16 @@ namespace MelneVan.ThinClient.Tests
 
         public object[] Next(string method)
         {
-            Tuple<string, object[]> call;
-            Assert.True(calls.TryTake(out call, 10000), "No call into the page, expected " + method);
+            Tuple<string, object[]> call = Take();
             Assert.Equal(method, call.Item1);
             return call.Item2;
+        }
+
+        private Tuple<string, object[]> Take()
+        {
+            Tuple<string, object[]> call;
+            Assert.True(calls.TryTake(out call, 10000), "No call into the page");
+            return call;
         }
 
         public void NoMoreCalls()
@@ -79,7 +85,11 @@ namespace MelneVan.ThinClient.Tests
         /// </summary>
         public void Identify()
         {
-            var board = (HIDBoard)Next("HIDIdentify")[0];
+            Identify((HIDBoard)Next("HIDIdentify")[0]);
+        }
+
+        private void Identify(HIDBoard board)
+        {
             board.Connect();
             board.HIDReadSerialNumber();
             board.SerialNumber = (string)Next("HIDReadSerialNumber_Complete")[1];
@@ -90,12 +100,26 @@ namespace MelneVan.ThinClient.Tests
         }
 
         /// <summary>
-        /// Enumerates the boards, then selects one of them and returns it.
+        /// Enumerates the boards, identifying each HID board that the program sends, and returns
+        /// the arguments of GetAvailableDevicesComplete.
+        /// </summary>
+        public object[] Enumerate()
+        {
+            Manager.GetAvailableDevices();
+            Tuple<string, object[]> call;
+            while ((call = Take()).Item1 == "HIDIdentify")
+            {
+                Identify((HIDBoard)call.Item2[0]);
+            }
+            Assert.Equal("GetAvailableDevicesComplete", call.Item1);
+            return call.Item2;
+        }
+
+        /// <summary>
+        /// Selects an enumerated board and returns it.
         /// </summary>
         public ITestBoard Select(string serialNumber)
         {
-            Manager.GetAvailableDevices();
-            Next("GetAvailableDevicesComplete");
             Manager.SelectBoard(serialNumber);
             Assert.Null(Next("SelectBoardComplete")[2]);
             return Manager.Board;
