@@ -79,7 +79,7 @@ namespace HidLibrary
 
         public bool IsConnected
         {
-            get { return HidDevices.GetDevice(DevicePath) != null; }
+            get { return DeviceList.Read("HID").Exists(fields => fields[1] == DevicePath); }
         }
 
         public void OpenDevice(DeviceMode readMode, DeviceMode writeMode)
