@@ -65,19 +65,19 @@ namespace FTD2XX_NET
 
         public FT4222_STATUS SetSuspendOut(bool enable)
         {
-            return IsOpen ? FT4222_STATUS.FT4222_OK : FT4222_STATUS.FT4222_DEVICE_NOT_OPENED;
+            return OpenStatus();
         }
 
         public FT4222_STATUS I2CMaster_Init(uint kbps)
         {
             i2cMaster = IsOpen;
-            return IsOpen ? FT4222_STATUS.FT4222_OK : FT4222_STATUS.FT4222_DEVICE_NOT_OPENED;
+            return OpenStatus();
         }
 
         public FT4222_STATUS UnInitialize()
         {
             i2cMaster = false;
-            return IsOpen ? FT4222_STATUS.FT4222_OK : FT4222_STATUS.FT4222_DEVICE_NOT_OPENED;
+            return OpenStatus();
         }
 
         public FT4222_STATUS I2CMaster_Reset()
@@ -135,11 +135,16 @@ namespace FTD2XX_NET
             return status;
         }
 
+        private FT4222_STATUS OpenStatus()
+        {
+            return IsOpen ? FT4222_STATUS.FT4222_OK : FT4222_STATUS.FT4222_DEVICE_NOT_OPENED;
+        }
+
         private FT4222_STATUS I2CReady()
         {
             if (!IsOpen)
             {
-                return FT4222_STATUS.FT4222_DEVICE_NOT_OPENED;
+                return OpenStatus();
             }
             return i2cMaster ? FT4222_STATUS.FT4222_OK : FT4222_STATUS.FT4222_IS_NOT_I2C_MODE;
         }
