@@ -53,13 +53,14 @@ namespace MelneVan.ThinClient.Tests
         [Fact]
         public void HidBoard_BackUnderAnotherPath_IsSelectedAgain_AndAGoneBoardFails()
         {
-            using (var page = new PageRecorder(Ixveren, Hid))
+            const string Another = "HID;/dev/hidraw1;1240;63;257;HB000018";
+            using (var page = new PageRecorder(Ixveren, Another, Hid))
             {
                 page.Manager.HIDTestBoardHelper.HIDSetDeviceFilters("1240;63");
                 page.Enumerate();
                 page.Select("HB000017");
                 page.Select("FTIX0001");
-                PageRecorder.Devices(Ixveren, Hid.Replace("hidraw0", "hidraw3"));
+                PageRecorder.Devices(Ixveren, Another, Hid.Replace("hidraw0", "hidraw3"));
 
                 page.Manager.SelectBoard("HB000017");
                 page.Identify();

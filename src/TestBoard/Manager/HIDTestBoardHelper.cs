@@ -125,15 +125,15 @@ namespace MelneVan.ThinClient.TestBoard.Manager
                     if (hidBoardsByPath.ContainsKey(d.DevicePath))
                     {
                         var board = hidBoardsByPath[d.DevicePath];
-                        // A known board at this path with another serial ends the whole search
-                        // with a failure instead of moving on to the next device.
+                        // A known board at this path with another serial moves the search on to
+                        // the next device.
                         if (board.SerialNumber == serialNumber)
                         {
                             onSuccess(board);
                         }
                         else
                         {
-                            onFailure(new BoardNotFoundException());
+                            deviceCallback(null);
                         }
                     }
                     else
