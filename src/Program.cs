@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Diagnostics;
+using System.ComponentModel;
 
 namespace MelneVan.ThinClient
 {
@@ -95,7 +96,15 @@ namespace MelneVan.ThinClient
                 ProcessStartInfo p = new ProcessStartInfo(driverInstaller);
                 p.UseShellExecute = true;
                 p.Verb = "runas"; // https://stackoverflow.com/questions/2818179/how-can-i-run-a-process-elevated
-                Process.Start(p);
+                try
+                {
+                    Process.Start(p);
+                }
+                catch (Win32Exception ex)
+                {
+                    // The user declined elevation, or the installer is missing.
+                    log.ErrorFormat("Unable to start {0}: {1}", driverInstaller, ex.Message);
+                }
                 Application.Exit();
             }
 

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.IO;
+using MelneVan.ThinClient.UI;
 
 namespace MelneVan.ThinClient
 {
@@ -13,6 +14,12 @@ namespace MelneVan.ThinClient
     public class ThinClientInfo
     {
         private ILog log = LogManager.GetLogger(typeof(ThinClientInfo));
+        private Browser browser;
+
+        public ThinClientInfo(Browser browser)
+        {
+            this.browser = browser;
+        }
 
         public string Version {
             get
@@ -25,6 +32,14 @@ namespace MelneVan.ThinClient
 
         public bool DownloadAndInstall(string url, string md5)
         {
+            // Only a file from the server that the program was started on is run.
+            string server = browser.ServerUrl.GetLeftPart(UriPartial.Authority) + "/";
+            if (!url.StartsWith(server, StringComparison.OrdinalIgnoreCase))
+            {
+                log.ErrorFormat("Software download {0} is not from {1}.", url, server);
+                return false;
+            }
+
             bool result = false;
             string tempFilename = Path.Combine( Path.GetTempPath(),
                 Path.GetFileName(url)
@@ -58,7 +73,7 @@ namespace MelneVan.ThinClient
                 log.Error(e.Message);
             }
 
-            if (downloadedMd5 == md5)
+            if (string.Equals(downloadedMd5, md5, StringComparison.OrdinalIgnoreCase))
             {
                 Process.Start(tempFilename);
 

@@ -67,6 +67,7 @@ namespace MelneVan.ThinClient.TestBoard
                     if (status != FTDI.FT_STATUS.FT_OK)
                     {
                         Log.DebugFormat("SetBaudRate returned {0}", status);
+                        ftdi.Close();
                     }
                     else
                     {
@@ -74,6 +75,7 @@ namespace MelneVan.ThinClient.TestBoard
                         if (status != FTDI.FT_STATUS.FT_OK)
                         {
                             Log.DebugFormat("SetDataCharacteristics returned {0}", status);
+                            ftdi.Close();
                         }
                         else
                         {

@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 
 namespace MelneVan.ThinClient.UI
@@ -12,6 +13,11 @@ namespace MelneVan.ThinClient.UI
         public delegate object InvokeScript(string method, object[] args);
 
         public InvokeScript ScriptDelegate;
+
+        /// <summary>
+        /// The coder server that Main pointed the browser at; Url changes as the browser navigates.
+        /// </summary>
+        public Uri ServerUrl;
 
         public object InvokeJS(string method, object[] args)
         {

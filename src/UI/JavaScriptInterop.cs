@@ -11,11 +11,12 @@ namespace MelneVan.ThinClient.UI
         /// <summary>
         /// ThinClientInfo is created on first access from script.
         /// </summary>
-        private Lazy<ThinClientInfo> thinClientInfo = new Lazy<ThinClientInfo>();
+        private Lazy<ThinClientInfo> thinClientInfo;
 
         public JavaScriptInterop(Browser browser)
         {
             this.testBoardManager = new TestBoardManager(browser);
+            this.thinClientInfo = new Lazy<ThinClientInfo>(() => new ThinClientInfo(browser));
         }
 
         public ThinClientInfo ThinClientInfo

@@ -133,7 +133,7 @@ namespace MelneVan.ThinClient.UI
         private void SetURL(string url, string title)
         {
             log.InfoFormat("Browser pointing to {0}", url);
-            browser.Url = new Uri(url);
+            browser.Url = browser.ServerUrl = new Uri(url);
             this.Text = title;
         }
     }

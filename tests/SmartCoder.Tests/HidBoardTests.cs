@@ -23,6 +23,13 @@ namespace MelneVan.ThinClient.Tests
                 page.Manager.GetAvailableDevices();
 
                 Assert.Equal(expected, page.Next("GetAvailableDevicesComplete"));
+
+                // A board that the page cannot identify is left out of the list.
+                PageRecorder.Devices(Ixveren, Hid, "HID;/dev/hidraw1;1240;63;257;HB000018");
+                page.Manager.GetAvailableDevices();
+                page.Next("HIDIdentify");
+                page.Manager.HIDTestBoardHelper.HIDIdentifyComplete();
+                Assert.Equal(expected, page.Next("GetAvailableDevicesComplete"));
             }
         }
 

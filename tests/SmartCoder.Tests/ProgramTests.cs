@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -36,10 +37,24 @@ namespace MelneVan.ThinClient.Tests
                 user.Join();
                 return title;
             }
+
+            public string ConfirmTheMessage()
+            {
+                Form message = null;
+                var user = new Thread(() =>
+                {
+                    SpinWait.SpinUntil(() => (message = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null && message.IsHandleCreated, 10000);
+                    message.Invoke(new Action(message.Close));
+                });
+                user.Start();
+                typeof(Main).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+                user.Join();
+                return message.GetType().Name;
+            }
         }
 
         [Fact]
-        public void WithTheDriverFound_TheWindowOpens_AndFileExitQuits()
+        public void WithTheDriverFound_TheWindowOpens_AndFileExitQuits_WithoutIt_TheProgramEnds()
         {
             AppDomain domain = AppDomain.CreateDomain("SmartCoder", null, AppDomain.CurrentDomain.SetupInformation);
             var run = (ProgramRun)domain.CreateInstanceAndUnwrap(typeof(ProgramRun).Assembly.FullName, typeof(ProgramRun).FullName);
@@ -49,6 +64,28 @@ namespace MelneVan.ThinClient.Tests
             Assert.True(program.Wait(10000));
             Assert.Equal("Smart Coder (UAT)", program.Result);
             AppDomain.Unload(domain);
+
+            // Without the driver, and without its installer, the program ends after its message.
+            string driver = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ftd2xx.dll");
+            string installer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CDM v2.12.10 WHQL Certified.exe");
+            File.Move(driver, driver + ".away");
+            File.Move(installer, installer + ".away");
+            try
+            {
+                domain = AppDomain.CreateDomain("SmartCoder", null, AppDomain.CurrentDomain.SetupInformation);
+                run = (ProgramRun)domain.CreateInstanceAndUnwrap(typeof(ProgramRun).Assembly.FullName, typeof(ProgramRun).FullName);
+
+                program = Task.Run(() => run.ConfirmTheMessage());
+
+                Assert.True(program.Wait(10000));
+                Assert.NotEqual(typeof(Main).Name, program.Result);
+                AppDomain.Unload(domain);
+            }
+            finally
+            {
+                File.Move(driver + ".away", driver);
+                File.Move(installer + ".away", installer);
+            }
         }
 
         [Fact]

@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
-using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
 using MelneVan.ThinClient.UI;
 using Xunit;
 
@@ -18,20 +22,43 @@ namespace MelneVan.ThinClient.Tests
         }
 
         [Fact]
-        public void DownloadAndInstall_StartsNothing_OnAWrongMd5OrAFailedDownload()
+        public void DownloadAndInstall_StartsNothing_OnAWrongMd5_AFailedDownload_OrAnotherServer()
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smartcoder-tests-server")).FullName;
-            string file = Path.Combine(folder, "setup.exe");
-            File.WriteAllText(file, "setup");
+            byte[] setup = Encoding.ASCII.GetBytes("setup");
             string md5;
             using (var checksum = MD5.Create())
             {
-                md5 = BitConverter.ToString(checksum.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLower();
+                md5 = BitConverter.ToString(checksum.ComputeHash(setup)).Replace("-", "").ToLower();
             }
-            var info = new ThinClientInfo();
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string server = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            string otherServer = "http://127.0.0.1:" + (((IPEndPoint)free.LocalEndpoint).Port + 1) + "/";
+            free.Stop();
 
-            Assert.False(info.DownloadAndInstall(new Uri(file).AbsoluteUri, "0123456789abcdef0123456789abcdef"));
-            Assert.False(info.DownloadAndInstall(new Uri(file + ".gone").AbsoluteUri, md5));
+            using (var listener = new HttpListener())
+            using (var main = new Main())
+            {
+                listener.Prefixes.Add(server);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        context.Response.StatusCode = context.Request.Url.AbsolutePath == "/setup.exe" ? 200 : 404;
+                        context.Response.OutputStream.Write(setup, 0, setup.Length);
+                        context.Response.Close();
+                    }
+                });
+                var info = ((JavaScriptInterop)main.Controls.OfType<Browser>().Single().ObjectForScripting).ThinClientInfo;
+
+                main.Navigate(server + "SmartCoder.html");
+                Assert.False(info.DownloadAndInstall(server + "setup.exe", "0123456789abcdef0123456789abcdef"));
+                Assert.False(info.DownloadAndInstall(server + "gone.exe", md5));
+                main.Navigate(otherServer + "SmartCoder.html");
+                Assert.False(info.DownloadAndInstall(server + "setup.exe", md5));
+            }
         }
     }
 }

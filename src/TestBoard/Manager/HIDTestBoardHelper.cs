@@ -92,8 +92,9 @@ namespace MelneVan.ThinClient.TestBoard.Manager
                             var devicePath = d.DevicePath;
                             HIDIdentify(devicePath, (board) =>
                             {
-                                // A freshly identified board is reported without its device path.
-                                deviceCallback(board != null ? new TestBoardInfo
+                                // A freshly identified board is reported without its device path;
+                                // one that the script did not give a type yields null.
+                                deviceCallback(board != null && board.BoardType != null ? new TestBoardInfo
                                 {
                                     BoardType = board.BoardType,
                                     SerialNumber = board.SerialNumber,

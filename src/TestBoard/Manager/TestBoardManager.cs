@@ -94,6 +94,8 @@ namespace MelneVan.ThinClient.TestBoard.Manager
             AsyncHelper.SelectMany<ITestBoardHelper, TestBoardInfo>(testBoardHelpers,
                 (testBoardHelper, callback) => testBoardHelper.GetAvailableDevices(
                     results => {
+                        // A board that failed identification comes as null and is left out.
+                        results = results.Where(boardInfo => boardInfo != null).ToList();
                         foreach (var boardInfo in results)
                         {
                             // Each serial maps to the helper that last reported it, so a duplicate
