@@ -32,9 +32,10 @@ namespace MelneVan.ThinClient.Tests
             }
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            string server = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            string otherServer = "http://127.0.0.1:" + (((IPEndPoint)free.LocalEndpoint).Port + 1) + "/";
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            string server = "http://127.0.0.1:" + port + "/";
+            string otherServer = "http://127.0.0.1:" + (port + 1) + "/";
 
             using (var listener = new HttpListener())
             using (var main = new Main())
