@@ -162,7 +162,7 @@ namespace MelneVan.ThinClient.TestBoard.Manager
                                     case IxverenTestBoard.BOARD_TYPE:
                                         testBoard = new IxverenTestBoard(TestBoardManager, testBoardInfo.FTDIDeviceInfo);
                                         break;
-                                    case "XSQ-I":
+                                    case XSQ_I.BOARD_TYPE:
                                         testBoard = new XSQ_I(TestBoardManager, testBoardInfo.FTDIIndex);
                                         break;
                                     default:
