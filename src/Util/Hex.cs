@@ -70,9 +70,9 @@ namespace MelneVan.ThinClient.Util
 
             for (uint i = 0; i < 0x10; i++)
             {
-                var c = i.ToString("X").ToCharArray()[0];
-                result[(int)(char.ToUpper(c))] = i;
-                result[(int)(char.ToLower(c))] = i;
+                var c = i.ToString("X")[0];
+                result[char.ToUpper(c)] = i;
+                result[char.ToLower(c)] = i;
             }
 
             return result;
@@ -81,7 +81,7 @@ namespace MelneVan.ThinClient.Util
 
         private static uint HexCharToInt (char hex) {
             // Characters above 255 lie outside the 256-entry table and are rejected first.
-            if ((int) hex > 255)
+            if (hex > 255)
             {
                 throw new ArgumentException("Invalid hex character");
             }

@@ -200,7 +200,7 @@ namespace MelneVan.ThinClient.TestBoard.Manager
             FTDI.FT_STATUS status = ftdi.GetNumberOfDevices(ref devCount);
             Log.DebugFormat("GetNumberOfDevices returned {0}, found {1} devices", status, devCount);
 
-            FTDI.FT_DEVICE_INFO_NODE[] devInfo = new FTDI.FT_DEVICE_INFO_NODE[(int)devCount];
+            FTDI.FT_DEVICE_INFO_NODE[] devInfo = new FTDI.FT_DEVICE_INFO_NODE[devCount];
             status = ftdi.GetDeviceList(devInfo);
             Log.DebugFormat("GetDeviceList returned {0}", status);
             if (status != FTDI.FT_STATUS.FT_OK)
