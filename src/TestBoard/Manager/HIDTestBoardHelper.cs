@@ -89,8 +89,7 @@ namespace MelneVan.ThinClient.TestBoard.Manager
                         }
                         else
                         {
-                            var devicePath = d.DevicePath;
-                            HIDIdentify(devicePath, (board) =>
+                            HIDIdentify(d.DevicePath, (board) =>
                             {
                                 // A freshly identified board is reported without its device path;
                                 // one that the script did not give a type yields null.
@@ -139,8 +138,7 @@ namespace MelneVan.ThinClient.TestBoard.Manager
                     }
                     else
                     {
-                        var devicePath = d.DevicePath;
-                        HIDIdentify(devicePath, (board) =>
+                        HIDIdentify(d.DevicePath, (board) =>
                         {
                             if (board != null && board.SerialNumber == serialNumber)
                             {

@@ -143,7 +143,7 @@ namespace MelneVan.ThinClient.TestBoard.Manager
         {
             string exceptionString = GetExceptionString(ex);
             log.ErrorFormat("Error in GetAvailableDevices: {0}", exceptionString);
-            InvokeScript("GetAvailableDevicesComplete", null, GetExceptionString(ex));
+            InvokeScript("GetAvailableDevicesComplete", null, exceptionString);
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace MelneVan.ThinClient.TestBoard.Manager
             string exceptionString = GetExceptionString(ex);
             log.ErrorFormat("Error in SelectBoard({0}): {1}",
                 serialNumber ?? "(null)", exceptionString);
-            InvokeScript("SelectBoardComplete", serialNumber, null, GetExceptionString(ex));
+            InvokeScript("SelectBoardComplete", serialNumber, null, exceptionString);
         }
 
         /// <summary>
