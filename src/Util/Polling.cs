@@ -8,18 +8,18 @@ namespace MelneVan.ThinClient.Util
     {
         public static void PollUntil(Func<bool> test, int msTimeout, int? msPollInterval = null)
         {
-            bool success = false;
+            bool done = false;
             Stopwatch timer = new Stopwatch();
             timer.Start();
-            while (!success)
+            while (!done)
             {
                 if (test())
                 {
-                    success = true;
+                    done = true;
                 }
                 else if (msTimeout <= timer.ElapsedMilliseconds)
                 {
-                    success = true;
+                    done = true;
                 }
                 else if (msPollInterval != null)
                 {
