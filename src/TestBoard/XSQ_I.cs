@@ -420,9 +420,9 @@ namespace MelneVan.ThinClient.TestBoard
 
         private string GetVersionFromSerialString(string serialString)
         {
-            // Only arguments 2 to 4 are used, namely characters 6, 7 and 8–12. For example, chars
-            // 6='1', 7='2' and 8–12="00345" give "1.2.00345". TrimStart then removes only the
-            // zeros at the very front.
+            // Only arguments 2 to 4 are used, namely characters 4–5, 6 and 7. For example,
+            // "XSQI031200345" gives "03.1.2", and TrimStart then removes only the zeros at the
+            // very front: "3.1.2".
             var version = String.Format("{2}.{3}.{4}",
                 serialString.Substring(0, 2), serialString.Substring(2, 2), serialString.Substring(4, 2),
                 serialString.Substring(6, 1), serialString.Substring(7, 1), serialString.Substring(8, 5));
